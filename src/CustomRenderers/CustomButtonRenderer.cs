@@ -10,6 +10,9 @@ using AlsaNix.Mvvm.UserControls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Xamarin.Forms.Button), typeof(AlsaNix.Droid.CustomRenderers.DefaultButtonRenderer))]
+[assembly: ExportRenderer(typeof(CustomButton), typeof(AlsaNix.Droid.CustomRenderers.CustomButtonRenderer))]
+
 namespace AlsaNix.Droid.CustomRenderers
 {
     /// <summary>

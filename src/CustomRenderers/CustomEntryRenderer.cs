@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using AView = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(Entry), typeof(AlsaNix.Droid.CustomRenderers.CustomEntryRenderer))]
+
 namespace AlsaNix.Droid.CustomRenderers
 {
 	/// <summary>

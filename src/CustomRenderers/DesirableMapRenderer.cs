@@ -11,6 +11,8 @@ using Xamarin.Forms.Maps;
 using Xamarin.Forms.Maps.Android;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(DesirableMap), typeof(AlsaNix.Droid.CustomRenderers.DesirableMapRenderer))]
+
 namespace AlsaNix.Droid.CustomRenderers
 {
     public class DesirableMapRenderer : MapRenderer, GoogleMap.IInfoWindowAdapter

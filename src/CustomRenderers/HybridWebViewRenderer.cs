@@ -6,6 +6,9 @@ using AlsaNix.Mvvm.UserControls;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using WebView = Xamarin.Forms.WebView;
+
+[assembly: ExportRenderer(typeof(HybridWebView), typeof(AlsaNix.Droid.CustomRenderers.HybridWebViewRenderer))]
 
 namespace AlsaNix.Droid.CustomRenderers
 {

@@ -9,6 +9,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
 
+[assembly: ExportRenderer(typeof(TestNavigationPage), typeof(AlsaNix.Droid.CustomRenderers.TestNavigationPageRenderer))]
+
 namespace AlsaNix.Droid.CustomRenderers
 {
     /// <summary>

@@ -4,6 +4,8 @@ using System.Drawing;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Dependency(typeof(AlsaNix.Droid.PlatformImplementations.AndroidLocationFetcher))]
+
 namespace AlsaNix.Droid.PlatformImplementations
 {
     class AndroidLocationFetcher : ILocationFetcher

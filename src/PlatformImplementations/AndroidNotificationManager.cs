@@ -53,19 +53,18 @@ namespace AlsaNix.Droid.PlatformImplementations
             {
                 var psanitisedMessage = (AndroidSanitisedNotification)sanitisedMessage;
                 var eData = new Dictionary<string, string>(psanitisedMessage.Data);
-                // Key is capitalised "Local", while the parser reads lowercase "local", so Local
-                // on the rebuilt message is not set by this entry.
-                if (!eData.ContainsKey("Local"))
+                // Lowercase "local" is the key the parser reads, so the rebuilt message is Local.
+                if (!eData.ContainsKey("local"))
                 {
-                    eData.Add("Local", "true");
+                    eData.Add("local", "true");
                 }
                 var sMessage = new AndroidSanitisedNotification(eData);
                 intent.PutExtra(DataKey, sMessage.AsJson);
             }
 
-            // Same request code every time with OneShot; tapping one notification can consume the
-            // intent shared by others.
-            var pendingIntent = Android.App.PendingIntent.GetActivity(Android.App.Application.Context, pendingIntentId, intent, Android.App.PendingIntentFlags.OneShot);
+            // Each notification has its own request code, so its OneShot intent keeps its own
+            // extras and is not consumed by tapping another.
+            var pendingIntent = Android.App.PendingIntent.GetActivity(Android.App.Application.Context, messageId, intent, Android.App.PendingIntentFlags.OneShot);
 
 
             NotificationCompat.Builder builder = new NotificationCompat.Builder(Android.App.Application.Context, channelId)
