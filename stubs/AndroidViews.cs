@@ -303,7 +303,8 @@ namespace Android.Webkit
         public void LoadUrl(string url)
         {
             Url = url;
-            var response = _client.ShouldInterceptRequest(this, new Request(Android.Net.Uri.Parse(url)));
+            // As on Android, requests are intercepted off the main thread.
+            var response = Task.Run(() => _client.ShouldInterceptRequest(this, new Request(Android.Net.Uri.Parse(url)))).Result;
             Html = response != null ? new StreamReader(response.Data).ReadToEnd()
                 : url.StartsWith("http") ? new HttpClient().GetStringAsync(url).Result : "";
             _engine = new Engine();

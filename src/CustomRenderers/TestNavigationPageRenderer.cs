@@ -35,8 +35,8 @@ namespace AlsaNix.Droid.CustomRenderers
 
         /// <summary>
         /// Timer callback. Each tick moves the toolbar a 25th of the remaining gap. Example: from 0
-        /// toward 150 the first tick moves 6 and the next 5.76. Returns false, ending the timer,
-        /// only when the position equals the target.
+        /// toward 150 the first tick moves 6 and the next 5.76. Within half a pixel of the target
+        /// the bar is put on it and false is returned, ending the timer.
         /// </summary>
         bool MoveTheBar()
         {
@@ -44,8 +44,9 @@ namespace AlsaNix.Droid.CustomRenderers
             {
                 _toolbar.TranslationY += (_desiredTranslationY - _toolbar.TranslationY) / 25;
                 double diff = _toolbar.TranslationY - _desiredTranslationY;
-                if (_toolbar.TranslationY == _desiredTranslationY)
+                if (Math.Abs(diff) < 0.5)
                 {
+                    _toolbar.TranslationY = _desiredTranslationY;
                     return false;
                 }
             }
