@@ -246,16 +246,19 @@ void Native()
 
 /// <summary>
 /// The phone's main thread: the app's async continuations come back to it, and after each command
-/// it runs them until none has come for a while and no request of the app is on the network.
+/// it runs them until none has come for a while, no request of the app is on the network and no
+/// async handler is still running, unless one may be waiting for the user's answer to an alert.
 /// </summary>
 class MainThread : SynchronizationContext, IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
 {
     private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> _queue = new();
-    private int _requests;
+    private int _requests, _operations;
 
     public MainThread() => DiagnosticListener.AllListeners.Subscribe(this);
 
     public override void Post(SendOrPostCallback callback, object state) => _queue.Add((callback, state));
+    public override void OperationStarted() => Interlocked.Increment(ref _operations);
+    public override void OperationCompleted() => Interlocked.Decrement(ref _operations);
 
     public void RunUntilIdle(int quietMilliseconds)
     {
@@ -265,7 +268,7 @@ class MainThread : SynchronizationContext, IObserver<DiagnosticListener>, IObser
             {
                 work.Callback(work.State);
             }
-            else if (_requests == 0)
+            else if (_requests == 0 && (_operations == 0 || Phone.Alerts.Count > 0))
             {
                 return;
             }
