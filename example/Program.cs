@@ -63,7 +63,6 @@ while ((line = Console.ReadLine()) != null)
     catch (Exception ex)
     {
         Console.WriteLine($"error: {ex.GetBaseException().Message}");
-        if (Environment.GetEnvironmentVariable("EXAMPLE_TRACE") != null) Console.WriteLine(ex);
     }
     mainThread.RunUntilIdle(50);
     var ticks = Phone.RunTimers(5000);

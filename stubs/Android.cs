@@ -166,10 +166,9 @@ namespace Android.Content
         public Type Component { get; }
         public string Action { get; private set; }
         public Android.Net.Uri Data { get; }
-        public ActivityFlags Flags { get; private set; }
         public OS.Bundle Extras => Values.Count == 0 ? null : new OS.Bundle(Values);
         public Intent SetAction(string action) { Action = action; return this; }
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
+        public Intent AddFlags(ActivityFlags flags) => this;
         public Intent PutExtra(string key, string value) { Values[key] = value; return this; }
         internal Intent PutExtra(string key, object value) { Values[key] = value; return this; }
         internal bool FilterEquals(Intent other) => Action == other.Action && Component == other.Component && Data?.ToString() == other.Data?.ToString();
@@ -244,7 +243,6 @@ namespace Android.App
 
     public class Service : Context
     {
-        protected internal virtual void OnCreate() { }
         protected internal virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
         protected internal virtual void OnDestroy() { }
         public void StartForeground(int id, Notification notification) => Phone.Post(id, notification, this);
@@ -269,7 +267,7 @@ namespace Android.App
     public class Notification : Java.Lang.Object
     {
         public const string CategoryAlarm = "alarm";
-        public string ChannelId, Title, Text, Category;
+        public string ChannelId, Title, Text;
         public PendingIntent ContentIntent;
         public bool AutoCancel;
         internal Service Service;
@@ -289,11 +287,9 @@ namespace Android.App
         public NotificationImportance Importance { get; }
         public string Description { get; set; }
         public NotificationVisibility LockscreenVisibility { get; set; }
-        public long[] VibrationPattern { get; private set; }
-        public Android.Net.Uri Sound { get; private set; }
         public void EnableVibration(bool vibration) { }
-        public void SetVibrationPattern(long[] pattern) => VibrationPattern = pattern;
-        public void SetSound(Android.Net.Uri sound, Media.AudioAttributes attributes) => Sound = sound;
+        public void SetVibrationPattern(long[] pattern) { }
+        public void SetSound(Android.Net.Uri sound, Media.AudioAttributes attributes) { }
     }
 
     public class NotificationManager : Java.Lang.Object

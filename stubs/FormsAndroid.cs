@@ -204,10 +204,14 @@ namespace Xamarin.Forms.Platform.Android
 
         public TNativeView Control { get; private set; }
 
-        protected void SetNativeControl(TNativeView control)
+        protected abstract TNativeView CreateNativeControl();
+
+        protected override void OnElementChanged(ElementChangedEventArgs<TView> e)
         {
-            Control = control;
-            AddView(control);
+            if (Control == null && e.NewElement != null)
+            {
+                AddView(Control = CreateNativeControl());
+            }
         }
     }
 
@@ -215,12 +219,11 @@ namespace Xamarin.Forms.Platform.Android
     {
         public ButtonRenderer(Context context) : base(context) { }
 
+        protected override AButton CreateNativeControl() => new AButton(Context);
+
         protected override void OnElementChanged(ElementChangedEventArgs<Button> e)
         {
-            if (Control == null)
-            {
-                SetNativeControl(new AButton(Context));
-            }
+            base.OnElementChanged(e);
             Control.Text = e.NewElement?.Text;
         }
     }
@@ -229,27 +232,14 @@ namespace Xamarin.Forms.Platform.Android
     {
         public EntryRenderer(Context context) : base(context) { }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
-        {
-            if (Control == null)
-            {
-                SetNativeControl(new AEditText(Context));
-            }
-            Control.Text = e.NewElement?.Text;
-        }
+        protected override AEditText CreateNativeControl() => new AEditText(Context);
     }
 
     public class WebViewRenderer : ViewRenderer<WebView, AWebView>
     {
         public WebViewRenderer(Context context) : base(context) { }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
-        {
-            if (Control == null)
-            {
-                SetNativeControl(new AWebView(Context));
-            }
-        }
+        protected override AWebView CreateNativeControl() => new AWebView(Context);
     }
 
     public class FormsWebViewClient : global::Android.Webkit.WebViewClient

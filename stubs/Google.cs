@@ -40,10 +40,8 @@ namespace Android.Gms.Location
     public class LocationRequest : Java.Lang.Object
     {
         public const int PriorityHighAccuracy = 100, PriorityLowPower = 104;
-        public int Priority { get; private set; }
-        public long Interval { get; private set; }
-        public LocationRequest SetPriority(int priority) { Priority = priority; return this; }
-        public LocationRequest SetInterval(long millis) { Interval = millis; return this; }
+        public LocationRequest SetPriority(int priority) => this;
+        public LocationRequest SetInterval(long millis) => this;
         public LocationRequest SetFastestInterval(long millis) => this;
         public LocationRequest SetSmallestDisplacement(float meters) => this;
     }
@@ -264,7 +262,7 @@ namespace AndroidX.Core.App
             public Builder SetContentIntent(PendingIntent intent) { _notification.ContentIntent = intent; return this; }
             public Builder SetContentTitle(string title) { _notification.Title = title; return this; }
             public Builder SetContentText(string text) { _notification.Text = text; return this; }
-            public Builder SetCategory(string category) { _notification.Category = category; return this; }
+            public Builder SetCategory(string category) => this;
             public Builder SetAutoCancel(bool autoCancel) { _notification.AutoCancel = autoCancel; return this; }
             public Builder SetLargeIcon(Bitmap icon) => this;
             public Builder SetSmallIcon(int icon) => this;

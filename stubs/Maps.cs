@@ -45,18 +45,17 @@ namespace Xamarin.Forms.Maps.Android
 
         protected GoogleMap NativeMap { get; private set; }
 
+        protected override MapView CreateNativeControl() => new MapView(Context);
+
         protected override void OnElementChanged(ElementChangedEventArgs<Map> e)
         {
+            base.OnElementChanged(e);
             if (e.OldElement != null)
             {
                 ((INotifyCollectionChanged)e.OldElement.Pins).CollectionChanged -= OnPinsChanged;
             }
             if (e.NewElement != null)
             {
-                if (Control == null)
-                {
-                    SetNativeControl(new MapView(Context));
-                }
                 ((INotifyCollectionChanged)e.NewElement.Pins).CollectionChanged += OnPinsChanged;
                 OnMapReady(Control.Map = new GoogleMap());
             }

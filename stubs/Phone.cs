@@ -26,7 +26,6 @@ namespace StandIn
         public static readonly HashSet<string> IgnoringBatteryOptimizations = new HashSet<string>();
         public static readonly Dictionary<string, NotificationChannel> Channels = new Dictionary<string, NotificationChannel>();
         public static readonly SortedDictionary<int, Notification> Notifications = new SortedDictionary<int, Notification>();
-        public static readonly List<Intent> StartedActivities = new List<Intent>();
         public static readonly Dictionary<Type, Service> Services = new Dictionary<Type, Service>();
         public static readonly Dictionary<PendingIntent, LocationRequest> LocationUpdates = new Dictionary<PendingIntent, LocationRequest>();
         public static readonly List<AlertArguments> Alerts = new List<AlertArguments>();
@@ -61,7 +60,6 @@ namespace StandIn
         {
             if (intent.Component == null)
             {
-                StartedActivities.Add(intent);
                 Print($"activity started: {intent.Action} {intent.Data}");
                 return;
             }
@@ -100,7 +98,6 @@ namespace StandIn
             {
                 Services[intent.Component] = service = (Service)Activator.CreateInstance(intent.Component);
                 Print($"service started: {intent.Component.Name}");
-                service.OnCreate();
             }
             service.OnStartCommand(intent, 0, Services.Count);
             return new ComponentName(intent.Component);
