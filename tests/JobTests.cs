@@ -2,6 +2,7 @@ using SkiaSharp;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
@@ -73,7 +74,8 @@ public class JobTests
     {
         var start = Run("launch", "back", "answer no", "back", "answer yes");
         Assert.Contains("alert 'ATTENTION': Exit the application? [Yes|No]", start);
-        Assert.Single(start.Split("task moved to back"), part => part.Contains("answer no"));
+        Assert.DoesNotContain("task moved to back", start.Substring(0, start.IndexOf("> answer yes")));
+        Assert.Contains("task moved to back", start.Substring(start.IndexOf("> answer yes")));
         var pushed = Run("launch", "open normal", "back");
         Assert.Contains("screen: 'AlsaNix' Notifications are on; pages 1, modal 0", pushed.Substring(pushed.IndexOf("> back")));
         var modal = Run("launch", "open modal", "back");
@@ -104,7 +106,7 @@ public class JobTests
     {
         var output = Run("grant ACCESS_BACKGROUND_LOCATION", "track start-foreground", "track start-foreground", "fix 1 2", "track stop-foreground", "track start-background", "track stop-background", "fix 3 4");
         Assert.Contains("track start-foreground: True; location requests 1; services running [ForegroundLocationService]", output);
-        Assert.Single(output.Split("service started"), part => part.Contains("track start-foreground: True"));
+        Assert.Single(Regex.Matches(output, "service started"));
         Assert.Contains("backend: location {\"Latitude\":1.0", output);
         Assert.Contains("track stop-foreground: True; location requests 0; services running []", output);
         Assert.Contains("track stop-background: True; location requests 0", output);
@@ -194,6 +196,6 @@ public class JobTests
     {
         var path = Path.GetTempFileName();
         var output = Run("launch", $"toolbar-icon {path}", $"toolbar-icon {path}");
-        Assert.Equal(2, output.Split("toolbar icon layers 2, centre pixel #ff0078d7, corner pixel #00000000").Length - 1);
+        Assert.Equal(2, Regex.Matches(output, "toolbar icon layers 2, centre pixel #ff0078d7, corner pixel #00000000").Count);
     }
 }
