@@ -53,7 +53,7 @@ namespace Android.Gms.Location
     {
         public System.Threading.Tasks.Task RequestLocationUpdatesAsync(LocationRequest request, PendingIntent callbackIntent)
         {
-            Phone.LocationUpdates[callbackIntent] = request;
+            Phone.LocationUpdates.Add(callbackIntent);
             return System.Threading.Tasks.Task.CompletedTask;
         }
 

@@ -27,7 +27,7 @@ namespace StandIn
         public static readonly Dictionary<string, NotificationChannel> Channels = new Dictionary<string, NotificationChannel>();
         public static readonly SortedDictionary<int, Notification> Notifications = new SortedDictionary<int, Notification>();
         public static readonly Dictionary<Type, Service> Services = new Dictionary<Type, Service>();
-        public static readonly Dictionary<PendingIntent, LocationRequest> LocationUpdates = new Dictionary<PendingIntent, LocationRequest>();
+        public static readonly HashSet<PendingIntent> LocationUpdates = new HashSet<PendingIntent>();
         public static readonly List<AlertArguments> Alerts = new List<AlertArguments>();
         public static readonly List<Func<bool>> Timers = new List<Func<bool>>();
         public static readonly Context Context = new Context();
@@ -162,7 +162,7 @@ namespace StandIn
         public static void Fix(double latitude, double longitude, float bearing, float accuracy)
         {
             var location = new Android.Locations.Location { Latitude = latitude, Longitude = longitude, Bearing = bearing, Accuracy = accuracy };
-            foreach (var pendingIntent in LocationUpdates.Keys.ToList())
+            foreach (var pendingIntent in LocationUpdates.ToList())
             {
                 pendingIntent.Send(new Intent().PutExtra(LocationResult.Extra, new LocationResult(new[] { location })));
             }

@@ -78,8 +78,6 @@ namespace AlsaNix.Mvvm.UserControls
 
         public bool IgnoreLayoutChange { get; set; }
 
-        public static bool GetUseFullPage(BindableObject page) => (bool)page.GetValue(UseFullPageProperty);
-
         public static void SetUseFullPage(BindableObject page, bool value) => page.SetValue(UseFullPageProperty, value);
 
         protected override void LayoutChildren(double x, double y, double width, double height)
