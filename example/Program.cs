@@ -147,12 +147,15 @@ while ((line = Console.ReadLine()) != null)
             case "resize":
                 var resized = Get<IImageService>().ResizeImage(Word(1), float.Parse(Word(2)), float.Parse(Word(3)), int.Parse(Word(4, "80")));
                 var bitmap = BitmapFactory.DecodeFile(Word(1));
-                Console.WriteLine($"resized: {resized}, now {bitmap.Width}x{bitmap.Height}");
+                Console.WriteLine($"resized: {resized}, now {bitmap?.Width}x{bitmap?.Height}");
                 break;
             case "pin":
-                var image = (BitmapDescriptor)Get<IPlatformPinImageFactory>().GetPinImageFromResourceAsync(Word(1)).Result;
-                Console.WriteLine($"pin image {image.Bitmap.Width}x{image.Bitmap.Height}, {(pins.TryGetValue(Word(1), out var before) && before == image ? "from the cache" : "decoded")}");
-                pins[Word(1)] = image;
+                var images = Wait(Task.WhenAll(words.Skip(1).Select(Get<IPlatformPinImageFactory>().GetPinImageFromResourceAsync)));
+                foreach (var (name, image) in words.Skip(1).Zip(images.Cast<BitmapDescriptor>()))
+                {
+                    Console.WriteLine($"pin image {image.Bitmap.Width}x{image.Bitmap.Height}, {(pins.TryGetValue(name, out var before) && before == image ? "from the cache" : "decoded")}");
+                    pins[name] = image;
+                }
                 break;
             case "position":
                 element = new Label { Text = "here" };
@@ -173,7 +176,7 @@ while ((line = Console.ReadLine()) != null)
             case "placeholder": ((Entry)element).PlaceholderColor = Xamarin.Forms.Color.FromHex(Word(1)); Native(); break;
             case "map": Render(new DesirableMap()); break;
             case "mappin":
-                var pinImage = Get<IPlatformPinImageFactory>().GetPinImageFromResourceAsync("AlsaNix.Images.pin.png").Result;
+                var pinImage = Wait(Get<IPlatformPinImageFactory>().GetPinImageFromResourceAsync("AlsaNix.Images.pin.png"));
                 var crazyPin = new CrazyPin { Label = Word(1), Address = Word(4, ""), Position = new Position(double.Parse(Word(2)), double.Parse(Word(3))), TheImage = pinImage };
                 ((DesirableMap)element).BindablePins.Add(crazyPin);
                 Native();
@@ -212,6 +215,16 @@ while ((line = Console.ReadLine()) != null)
             default: Console.WriteLine("unknown command"); break;
         }
     }
+}
+
+// Runs the main thread until the app's task has ended, and gives its result.
+T Wait<T>(Task<T> task)
+{
+    while (!task.IsCompleted)
+    {
+        mainThread.RunUntilIdle(10);
+    }
+    return task.Result;
 }
 
 string Permission(string name) => name.Contains('.') ? name : "android.permission." + name;

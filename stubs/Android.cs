@@ -176,7 +176,22 @@ namespace Android.Content
 
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
+        internal bool Async;
         public abstract void OnReceive(Context context, Intent intent);
+
+        /// <summary>
+        /// Keeps the broadcast, and so the app's process, alive after OnReceive returns.
+        /// </summary>
+        public PendingResult GoAsync()
+        {
+            Async = true;
+            return new PendingResult();
+        }
+
+        public class PendingResult : Java.Lang.Object
+        {
+            public void Finish() { }
+        }
     }
 }
 
@@ -262,7 +277,7 @@ namespace Android.App
     public enum NotificationVisibility { Public = 1 }
     public enum NotificationPriority { Max = 2 }
     [Flags] public enum NotificationDefaults { Sound = 1, Vibrate = 2 }
-    [Flags] public enum PendingIntentFlags { OneShot = 1073741824, UpdateCurrent = 134217728 }
+    [Flags] public enum PendingIntentFlags { OneShot = 1073741824, UpdateCurrent = 134217728, Immutable = 67108864, Mutable = 33554432 }
 
     public class Notification : Java.Lang.Object
     {
@@ -301,7 +316,7 @@ namespace Android.App
     /// <summary>
     /// As on Android: asking again with the same kind, request code and intent (extras aside)
     /// gives the existing pending intent, whose extras change only with UpdateCurrent; a OneShot
-    /// one is spent by its first send.
+    /// one is spent by its first send. From SDK 31 one of Immutable and Mutable must be given.
     /// </summary>
     public class PendingIntent : Java.Lang.Object
     {
@@ -316,6 +331,10 @@ namespace Android.App
 
         private static PendingIntent Get(bool broadcast, int requestCode, Intent intent, PendingIntentFlags flags)
         {
+            if (Phone.Sdk >= 31 && (flags & (PendingIntentFlags.Immutable | PendingIntentFlags.Mutable)) == 0)
+            {
+                throw new ArgumentException("from SDK 31 a pending intent needs FLAG_IMMUTABLE or FLAG_MUTABLE");
+            }
             var existing = Existing.Find(p => !p._spent && p._broadcast == broadcast && p._requestCode == requestCode && p._intent.FilterEquals(intent));
             if (existing == null)
             {

@@ -72,15 +72,16 @@ namespace Android.Graphics
 
     public static class BitmapFactory
     {
-        public static Bitmap DecodeFile(string path) => DecodeStream(File.OpenRead(path));
+        public static Bitmap DecodeFile(string path) => File.Exists(path) ? DecodeStream(File.OpenRead(path)) : null;
         public static Bitmap DecodeResource(Android.Content.Res.Resources resources, int id) => DecodeFile(Phone.ResourceFile(id));
-        public static Task<Bitmap> DecodeStreamAsync(Stream stream) => Task.FromResult(DecodeStream(stream));
+        public static Task<Bitmap> DecodeStreamAsync(Stream stream) => Task.Run(() => DecodeStream(stream));
 
         private static Bitmap DecodeStream(Stream stream)
         {
             using (stream)
             {
-                return new Bitmap(SKBitmap.Decode(stream) ?? throw new ArgumentException("not an image"));
+                var skia = SKBitmap.Decode(stream);
+                return skia == null ? null : new Bitmap(skia);
             }
         }
     }

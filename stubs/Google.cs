@@ -53,6 +53,10 @@ namespace Android.Gms.Location
     {
         public System.Threading.Tasks.Task RequestLocationUpdatesAsync(LocationRequest request, PendingIntent callbackIntent)
         {
+            if (!Phone.PlayServices)
+            {
+                return System.Threading.Tasks.Task.FromException(new InvalidOperationException("Google Play services are missing"));
+            }
             Phone.LocationUpdates.Add(callbackIntent);
             return System.Threading.Tasks.Task.CompletedTask;
         }
@@ -74,7 +78,15 @@ namespace Android.Gms.Maps.Model
 {
     public class LatLng : Java.Lang.Object
     {
-        public LatLng(double latitude, double longitude) { Latitude = latitude; Longitude = longitude; }
+        /// <summary>
+        /// Latitude is clamped to [-90, 90] and longitude wrapped into [-180, 180).
+        /// </summary>
+        public LatLng(double latitude, double longitude)
+        {
+            Latitude = Math.Clamp(latitude, -90, 90);
+            Longitude = longitude >= -180 && longitude < 180 ? longitude : ((longitude - 180) % 360 + 360) % 360 - 180;
+        }
+
         public double Latitude { get; }
         public double Longitude { get; }
     }

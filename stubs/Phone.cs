@@ -82,13 +82,20 @@ namespace StandIn
         }
 
         /// <summary>
-        /// To the intent's own receiver, else to every receiver whose filter has its action.
+        /// To the intent's own receiver, else to every receiver whose filter has its action. A
+        /// receiver that returns without GoAsync while no activity or service is alive leaves the
+        /// process free to be killed.
         /// </summary>
         public static void Broadcast(Intent intent)
         {
             foreach (var type in intent.Component != null ? new[] { intent.Component } : Filtered<BroadcastReceiver>(intent.Action))
             {
-                ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(Context, intent);
+                var receiver = (BroadcastReceiver)Activator.CreateInstance(type);
+                receiver.OnReceive(Context, intent);
+                if (!receiver.Async && Activity == null && Services.Count == 0)
+                {
+                    Print($"{type.Name} returned; nothing keeps the app's process alive, it may be killed");
+                }
             }
         }
 

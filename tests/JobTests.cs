@@ -90,6 +90,7 @@ public class JobTests
         Assert.Contains("backend: location {\"Latitude\":53.35,\"Longitude\":-6.26,\"Course\":90.0,\"Accuracy\":12.0,\"Battery\":55}", output);
         Assert.Contains("backend: location {\"Latitude\":53.36,\"Longitude\":-6.27,\"Course\":45.0,\"Accuracy\":8.0,\"Battery\":55}", output);
         Assert.Contains("LCR(FG) ignored:OTHER", output);
+        Assert.DoesNotContain("BootReceiver returned", output);
     }
 
     [Fact]
@@ -99,6 +100,7 @@ public class JobTests
         Assert.Contains("permission denied", Run("driver yes", "grant ACCESS_FINE_LOCATION", "boot"));
         Assert.Contains("set up background tracking", Run("driver yes", "sdk 28", "grant ACCESS_FINE_LOCATION", "boot"));
         Assert.DoesNotContain("backend: location", Run("driver yes", "boot", "fix 1 2"));
+        Assert.Contains("BootReceiver failed: Google Play services are missing", Run("driver yes", "grant ACCESS_BACKGROUND_LOCATION", "playservices no", "boot"));
     }
 
     [Fact]
@@ -143,6 +145,7 @@ public class JobTests
         Assert.Contains("pin image 32x32, decoded", output[1]);
         Assert.Contains("pin image 32x32, from the cache", output[2]);
         Assert.Throws<Xunit.Sdk.DoesNotContainException>(() => Run("pin Unknown.png"));
+        Assert.Contains("from the cache", Run("pin AlsaNix.Images.pin.png AlsaNix.Images.pin.png"));
     }
 
     [Fact]
@@ -170,6 +173,7 @@ public class JobTests
     {
         var output = Run("launch", "map", "mappin Van1 53.1 -6.1 Dublin", "mappin Van2 52.5 -7.0", "angle 1 45", "infowindow 1");
         Assert.EndsWith("marker 'Van1' at 53.1,-6.1 'Dublin' rotation 0 icon 32x32\nmarker 'Van2' at 52.5,-7 '' rotation 45 icon 32x32\n> infowindow 1\ninfo window tapped: Van2", output.Trim());
+        Assert.Contains("info window tapped: Taveuni", Run("launch", "map", "mappin Taveuni -16.8 180", "infowindow 0"));
     }
 
     [Fact]

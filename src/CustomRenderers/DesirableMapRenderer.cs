@@ -33,8 +33,8 @@ namespace AlsaNix.Droid.CustomRenderers
         {
             base.OnElementChanged(e);
 
-            // NativeMap can still be null at this point if the map was never ready.
-            if (e.OldElement != null)
+            // NativeMap is still null if the map was never ready; then nothing was subscribed.
+            if (e.OldElement != null && NativeMap != null)
             {
                 NativeMap.InfoWindowClick -= OnInfoWindowClick;
             }
@@ -106,9 +106,9 @@ namespace AlsaNix.Droid.CustomRenderers
             var customPin = GetCustomPin(e.Marker);
             if (customPin == null)
             {
-                // Exact position equality is required; a marker whose pin moved or was removed
-                // throws here.
-                throw new Exception("Custom pin not found");
+                // Exact position equality is required; a tap on a marker whose pin moved or was
+                // removed is ignored.
+                return;
             }
         }
 

@@ -44,7 +44,7 @@ namespace AlsaNix.Droid.CustomRenderers
                 if (itemA.Result == ResultStatus.Ok)
                 {
                     
-                    return new WebResourceResponse("text/html", "charset=utf-8", itemA.Item2);
+                    return new WebResourceResponse("text/html", "utf-8", itemA.Item2);
                 }
                 else
                 {
@@ -53,7 +53,7 @@ namespace AlsaNix.Droid.CustomRenderers
                     // On failure the page becomes a single link to the same URL. Tapping it
                     // requests the page again, and that request is intercepted here again.
                     var stream = new MemoryStream(Encoding.ASCII.GetBytes(msg));
-                    return new WebResourceResponse("text/html", "charset=utf-8", stream);
+                    return new WebResourceResponse("text/html", "utf-8", stream);
                 }
             }
             return base.ShouldInterceptRequest(view, request);

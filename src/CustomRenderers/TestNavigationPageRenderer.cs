@@ -71,7 +71,7 @@ namespace AlsaNix.Droid.CustomRenderers
                 {
                     var child = GetChildAt(i);
                     if (!(child is Toolbar))
-                        child.Layout(0, 0, r, b);
+                        child.Layout(0, 0, r - l, height);
                     else
                     {
                         // Target offset in pixels. A 17 ms timer gives about 60 ticks per second.

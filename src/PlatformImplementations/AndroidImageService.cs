@@ -13,6 +13,11 @@ namespace AlsaNix.Droid.PlatformImplementations
         public bool ResizeImage(string filepath, float width, float height, int quality)
         {
             var bmp = BitmapFactory.DecodeFile(filepath);
+            // Null for a missing file or one that is not an image.
+            if (bmp == null)
+            {
+                return false;
+            }
 
             // The larger ratio bounds both sides, e.g. 4000x3000 into 1000x1000 gives ratios 4 and
             // 3, so 4 is used and the result is 1000x750. Small images are scaled up.

@@ -36,8 +36,9 @@ namespace AlsaNix.Droid.PlatformImplementations
             intent.AddFlags(ActivityFlags.NewTask);
             intent.SetAction("AlsaNix.Droid.BroadcaseReceivers.BORG");
             // The same request code and intent are built each time, so this PendingIntent matches
-            // the one passed to RequestLocationUpdates and can later remove it.
-            _pi = PendingIntent.GetBroadcast(_context, 0, intent, PendingIntentFlags.UpdateCurrent);
+            // the one passed to RequestLocationUpdates and can later remove it. Mutable, so the
+            // fused provider can add the location result.
+            _pi = PendingIntent.GetBroadcast(_context, 0, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
         }
 
         public async Task<bool> StartBackgroundTrackingAsync()

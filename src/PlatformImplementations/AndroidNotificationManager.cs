@@ -63,8 +63,9 @@ namespace AlsaNix.Droid.PlatformImplementations
             }
 
             // Each notification has its own request code, so its OneShot intent keeps its own
-            // extras and is not consumed by tapping another.
-            var pendingIntent = Android.App.PendingIntent.GetActivity(Android.App.Application.Context, messageId, intent, Android.App.PendingIntentFlags.OneShot);
+            // extras and is not consumed by tapping another; UpdateCurrent gives these extras to
+            // one left with the same code by an earlier run. Immutable, as Android 12 asks.
+            var pendingIntent = Android.App.PendingIntent.GetActivity(Android.App.Application.Context, messageId, intent, Android.App.PendingIntentFlags.OneShot | Android.App.PendingIntentFlags.UpdateCurrent | Android.App.PendingIntentFlags.Immutable);
 
 
             NotificationCompat.Builder builder = new NotificationCompat.Builder(Android.App.Application.Context, channelId)

@@ -23,8 +23,8 @@ namespace AlsaNix.Droid.PlatformImplementations
 
         public async Task<object> GetPinImageFromResourceAsync(string resource)
         {
-            // Two concurrent calls for the same uncached resource can both decode, and the second
-            // Add then throws.
+            // Two concurrent calls for the same uncached resource can both decode; the first
+            // descriptor added is kept.
             if (!_pinImageCache.ContainsKey(resource))
             {
                 // A wrong resource name yields a null stream and the decode fails.
@@ -32,7 +32,7 @@ namespace AlsaNix.Droid.PlatformImplementations
                 {
                     var decodedStream = await BitmapFactory.DecodeStreamAsync(imageStream);
                     BitmapDescriptor pinImage = BitmapDescriptorFactory.FromBitmap(decodedStream);
-                    _pinImageCache.Add(resource, pinImage);
+                    _pinImageCache.TryAdd(resource, pinImage);
                 }
             }
             return _pinImageCache[resource];

@@ -97,17 +97,19 @@ namespace AlsaNix.Droid.PlatformModels
         /// </summary>
         private long GetHash()
         {
+            // Between the fields, so one value cannot run on into the next.
+            const char Separator = '\u001f';
             var builder = new StringBuilder();
-            builder.Append(Message);
-            builder.Append(Title);
-            builder.Append(Page);
-            builder.Append(InviteId);
-            builder.Append(OrderId);
+            builder.Append(Message).Append(Separator);
+            builder.Append(Title).Append(Separator);
+            builder.Append(Page).Append(Separator);
+            builder.Append(InviteId).Append(Separator);
+            builder.Append(OrderId).Append(Separator);
             // Letters rather than the bool text keep the concatenated input short and fixed for
             // this field.
-            builder.Append(PhoneHome ? "A" : "B");
-            builder.Append(TrackSeconds);
-            builder.Append(Accuracy);
+            builder.Append(PhoneHome ? "A" : "B").Append(Separator);
+            builder.Append(TrackSeconds).Append(Separator);
+            builder.Append(Accuracy).Append(Separator);
             builder.Append(OriginatorDateTimeUtc);
             using (var sha256hash = SHA256.Create())
             {

@@ -31,7 +31,7 @@ namespace AlsaNix.Droid.PlatformServices
             var receiverIntent = new Intent(this, typeof(LocationChangedReceiver));
             receiverIntent.SetAction(LocationChangedReceiver.Action);
             // Request code 1 keeps this pending intent apart from the background one (code 0).
-            _pi = PendingIntent.GetBroadcast(this, 1, receiverIntent, PendingIntentFlags.UpdateCurrent);
+            _pi = PendingIntent.GetBroadcast(this, 1, receiverIntent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
             _fusedLocationProviderClient = LocationServices.GetFusedLocationProviderClient(this);
             _fusedLocationProviderClient.RequestLocationUpdatesAsync(new LocationRequest().SetPriority(LocationRequest.PriorityHighAccuracy).SetInterval(10000), _pi);
             return StartCommandResult.Sticky;

@@ -16,7 +16,7 @@ namespace AlsaNix.Droid.PlatformServices.Firebase
     {
         const string TAG = "MyFirebaseMessagingService";
         // Runs on the Firebase service thread, possibly with no activity alive; every exception is
-        // swallowed so a bad payload never crashes the service.
+        // logged, not thrown, so a bad payload never crashes the service.
         public override void OnMessageReceived(RemoteMessage remoteMessage)
         {
             try
@@ -42,8 +42,9 @@ namespace AlsaNix.Droid.PlatformServices.Firebase
                 MainActivity.GetAndroidContainer().GetInstance<INotificationManager>().ReceiveNotification(notification?.Title, notification?.Body, sanitisedMessage);
                 logger.Log("/OnMessageReceived", TAG);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.WriteLine(LogPriority.Error, TAG, $"OnMessageReceived failed: {ex.Message}");
             }
         }
 
