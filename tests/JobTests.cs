@@ -48,8 +48,9 @@ public class JobTests
     [Fact]
     public void PushesToTheAppOnScreenShowAnAlert()
     {
-        var output = Run("launch", "push {\"k\":\"v\"} Hi There", "push {}", "push {\"a\":\"HammerCat\"}", "notifications", "tap 0");
+        var output = Run("launch", "push {\"k\":\"v\"} Hi There", "push {\"title\":\"Bus\",\"msg\":\"Late\"}", "push {}", "push {\"a\":\"HammerCat\"}", "notifications", "tap 0");
         Assert.Contains("alert 'Hi': There [|OK]", output);
+        Assert.Contains("alert 'Bus': Late [|OK]", output);
         Assert.Contains("app received: '' / '' local=False magic=False data={}", output);
         Assert.Contains("notification 0: HammerCat / {\"a\":\"HammerCat\"}", output);
         Assert.Contains("alert 'HammerCat': {\"a\":\"HammerCat\"}", output);

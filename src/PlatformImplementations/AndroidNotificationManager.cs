@@ -88,7 +88,8 @@ namespace AlsaNix.Droid.PlatformImplementations
 
         public void ReceiveNotification(string title, string message, ISanitisedMessage sanitisedMessage)
         {
-            var args = new NotificationEventArgs(title, message, sanitisedMessage);
+            // A data-only push has no notification title or body; the data map's are used.
+            var args = new NotificationEventArgs(title ?? sanitisedMessage?.Title, message ?? sanitisedMessage?.Message, sanitisedMessage);
             // With no activity alive the message becomes a local notification marked magic;
             // otherwise the UI handles it through the event.
             if (MainActivity.TheActivity is null)
