@@ -109,9 +109,7 @@ namespace AlsaNix.Droid
             if (_containerInstance == null)
             {
                 //  Build the container
-                var dependecyLocator = new Locator(new PlatformPinImageFactory(), new AndroidImageService(), new AndroidNotificationManager(), new AndroidLocationTracking(), new AndroidPubnubPayloadFactory(), new AndroidPlatformSettings());
-
-                _containerInstance = dependecyLocator.TheContainer;
+                _containerInstance = new Locator(new PlatformPinImageFactory(), new AndroidImageService(), new AndroidNotificationManager(), new AndroidLocationTracking(), new AndroidPubnubPayloadFactory(), new AndroidPlatformSettings()).TheContainer;
             }
 
             return _containerInstance;

@@ -46,8 +46,6 @@ namespace AlsaNix.Droid.CustomRenderers
         {
             base.OnElementChanged(e);
 
-            var oldElement = e.OldElement;
-
             if (e.NewElement != null)
             {
                 // The cast throws if this renderer is attached to a button that is not a

@@ -89,14 +89,12 @@ namespace AlsaNix.Droid.CustomRenderers
         {
             if (e.PropertyName == nameof(CrazyPin.Angle))
             {
-                var pin = sender as CrazyPin;
-                var marker = pin.MapPin as MarkerOptions;
-                var goodBye = (CrazyPin)sender;
-                goodBye.PropertyChanged -= PinPropertyChanged;
+                var pin = (CrazyPin)sender;
+                pin.PropertyChanged -= PinPropertyChanged;
                 // Batching the remove and add lets the map apply both as one update.
                 _map.BatchBegin();
-                _map.Pins.Remove(goodBye);
-                _map.Pins.Add(goodBye);
+                _map.Pins.Remove(pin);
+                _map.Pins.Add(pin);
                 _map.BatchCommit();
             }
         }

@@ -101,7 +101,6 @@ namespace AlsaNix.Droid.CustomRenderers
 
             if (child.GetType() == typeof(Toolbar))
             {
-                var currentPage = Element?.Navigation?.NavigationStack?.Last();
                 // Kept so the timer callback can move it. Cleared again when the view is removed.
                 _toolbar = child as Toolbar;
             }

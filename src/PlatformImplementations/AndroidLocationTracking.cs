@@ -90,8 +90,7 @@ namespace AlsaNix.Droid.PlatformImplementations
                 var completed = _fusedLocationProviderClient.RemoveLocationUpdates(_pi);
                 // Reads the task's state immediately without awaiting it, so a removal still
                 // pending reports false.
-                var success = completed.IsSuccessful;
-                return success;
+                return completed.IsSuccessful;
             }
             catch (Exception)
             {

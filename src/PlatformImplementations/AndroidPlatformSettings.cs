@@ -24,8 +24,7 @@ namespace AlsaNix.Droid.PlatformImplementations
                 var powerManager = (PowerManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.PowerService);
                 // Checks this fixed package name, not the running context's PackageName used
                 // below.
-                var isIgnoring = powerManager.IsIgnoringBatteryOptimizations("com.IxriLia.app");
-                return isIgnoring;
+                return powerManager.IsIgnoringBatteryOptimizations("com.IxriLia.app");
             }
             catch (System.Exception ex)
             {

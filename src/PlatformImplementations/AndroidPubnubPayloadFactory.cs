@@ -28,9 +28,7 @@ namespace AlsaNix.Droid.PlatformImplementations
                     prop.Add(jprop.Name, jprop.Value.ToString());
                 }
             }
-            var mes = new AndroidSanitisedNotification(prop);
-
-            return mes;
+            return new AndroidSanitisedNotification(prop);
         }
     }
 }

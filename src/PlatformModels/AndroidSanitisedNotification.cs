@@ -117,8 +117,7 @@ namespace AlsaNix.Droid.PlatformModels
                 var bytes = sha256hash.ComputeHash(raw);
                 // Only the first 8 of the 32 SHA-256 bytes are used, read in the platform's byte
                 // order.
-                var value = BitConverter.ToInt64(bytes);
-                return value;
+                return BitConverter.ToInt64(bytes);
             }
         }
     }
