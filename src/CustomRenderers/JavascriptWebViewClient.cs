@@ -38,7 +38,7 @@ namespace AlsaNix.Droid.CustomRenderers
 
             // Only URLs containing one of these fragments are fetched here. Every other request
             // gets the default handling.
-            if ((orig.Contains("Payment/Realex.aspx") || orig.Contains("AppSignIn")))
+            if (orig.Contains("Payment/Realex.aspx") || orig.Contains("AppSignIn"))
             {
                 var itemA = _httpService.GetRawAsync<Stream>(request.Url.ToString()).Result;
                 if (itemA.Result == ResultStatus.Ok)

@@ -21,19 +21,19 @@ namespace AlsaNix.Droid.PlatformImplementations
 
             // The larger ratio bounds both sides, e.g. 4000x3000 into 1000x1000 gives ratios 4 and
             // 3, so 4 is used and the result is 1000x750. Small images are scaled up.
-            float ratioX = (float)bmp.Width / width;
-            float ratioY = (float)bmp.Height / height;
+            float ratioX = bmp.Width / width;
+            float ratioY = bmp.Height / height;
             int nWidth, nHeight;
 
             if (ratioX > ratioY)
             {
-                nWidth = (int)((float)bmp.Width / ratioX);
-                nHeight = (int)((float)bmp.Height / ratioX);
+                nWidth = (int)(bmp.Width / ratioX);
+                nHeight = (int)(bmp.Height / ratioX);
             }
             else
             {
-                nWidth = (int)((float)bmp.Width / ratioY);
-                nHeight = (int)((float)bmp.Height / ratioY);
+                nWidth = (int)(bmp.Width / ratioY);
+                nHeight = (int)(bmp.Height / ratioY);
             }
 
             var resizedBitmap = Bitmap.CreateScaledBitmap(bmp, nWidth, nHeight, true);

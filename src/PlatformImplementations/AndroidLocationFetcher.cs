@@ -15,7 +15,7 @@ namespace AlsaNix.Droid.PlatformImplementations
         /// </summary>
         public PointF GetCoordinates(VisualElement element)
         {
-            var nativeView = (IVisualElementRenderer)Platform.GetRenderer(element);
+            var nativeView = Platform.GetRenderer(element);
 
             if (null != nativeView)
             {

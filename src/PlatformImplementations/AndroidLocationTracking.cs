@@ -26,7 +26,7 @@ namespace AlsaNix.Droid.PlatformImplementations
             _fusedLocationProviderClient = Android.Gms.Location.LocationServices.GetFusedLocationProviderClient(_context);
             // Low-power updates at most every 10 minutes (600000 ms), normally every 20 minutes
             // (1200000 ms), with no minimum distance.
-            _locationRequest = (new LocationRequest())
+            _locationRequest = new LocationRequest()
                                 .SetPriority(LocationRequest.PriorityLowPower)
                                 .SetInterval(1200000)
                                 .SetSmallestDisplacement(0.0f)
