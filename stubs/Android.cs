@@ -72,7 +72,7 @@ namespace Android.Util
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { O = 26, Q = 29 }
+    public enum BuildVersionCodes { Lollipop = 21, O = 26, Q = 29 }
 
     public static class Build
     {

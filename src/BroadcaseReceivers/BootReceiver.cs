@@ -47,7 +47,7 @@ namespace AlsaNix.Droid.BroadcaseReceivers
                     string permission_description;
                     // Below API 29 fine location is enough. From 29 on, background tracking needs the
                     // separate all-the-time location permission.
-                    if ((int)Build.VERSION.SdkInt < 29)
+                    if (Build.VERSION.SdkInt < BuildVersionCodes.Q)
                     {
                         location_permission = Android.Manifest.Permission.AccessFineLocation;
                         permission_description = "Please go to the settings for Ixdavo and enable location permissions so we can send you work invites";

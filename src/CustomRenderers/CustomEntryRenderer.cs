@@ -51,7 +51,7 @@ namespace AlsaNix.Droid.CustomRenderers
 
             // API 21 and later tint the background. Older versions put a colour filter on the
             // background drawable instead.
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
                 Control.BackgroundTintList = ColorStateList.ValueOf(placeHolderColor.ToAndroid()); // Line under text
             }

@@ -34,7 +34,7 @@ namespace AlsaNix.Droid.PlatformImplementations
             var intent = new Intent(_context, typeof(LocationChangedReceiver));
             intent.AddFlags(ActivityFlags.IncludeStoppedPackages);
             intent.AddFlags(ActivityFlags.NewTask);
-            intent.SetAction("AlsaNix.Droid.BroadcaseReceivers.BORG");
+            intent.SetAction(LocationChangedReceiver.Action);
             // The same request code and intent are built each time, so this PendingIntent matches
             // the one passed to RequestLocationUpdates and can later remove it. Mutable, so the
             // fused provider can add the location result.
