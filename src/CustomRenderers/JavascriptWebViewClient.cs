@@ -40,11 +40,11 @@ namespace AlsaNix.Droid.CustomRenderers
             // gets the default handling.
             if (orig.Contains("Payment/Realex.aspx") || orig.Contains("AppSignIn"))
             {
-                var itemA = _httpService.GetRawAsync<Stream>(request.Url.ToString()).Result;
-                if (itemA.Result == ResultStatus.Ok)
+                var response = _httpService.GetRawAsync<Stream>(request.Url.ToString()).Result;
+                if (response.Result == ResultStatus.Ok)
                 {
                     
-                    return new WebResourceResponse("text/html", "utf-8", itemA.Item2);
+                    return new WebResourceResponse("text/html", "utf-8", response.Item2);
                 }
                 else
                 {

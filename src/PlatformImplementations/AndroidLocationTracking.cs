@@ -104,8 +104,8 @@ namespace AlsaNix.Droid.PlatformImplementations
             // Always reports true, even when no service was running.
             if (ServiceHelper.IsServiceRunning("ForegroundLocationService"))
             {
-                var serviceToStart = new Intent(_context, typeof(ForegroundLocationService));
-                _context.StopService(serviceToStart);
+                var serviceToStop = new Intent(_context, typeof(ForegroundLocationService));
+                _context.StopService(serviceToStop);
             }
             return true;
         }

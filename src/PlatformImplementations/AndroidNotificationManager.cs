@@ -36,7 +36,7 @@ namespace AlsaNix.Droid.PlatformImplementations
             _manager = (Android.App.NotificationManager)Android.App.Application.Context.GetSystemService(Android.App.Application.NotificationService);
             // Only the urgent channel is created; both create methods share channelId and a
             // channel is configured once, so the channel created first wins.
-            CreateNotificationChannel_A();
+            CreateUrgentNotificationChannel();
         }
 
         public int ScheduleNotification(string title, string message, ISanitisedMessage sanitisedMessage)
@@ -51,15 +51,15 @@ namespace AlsaNix.Droid.PlatformImplementations
             // throw.
             if (sanitisedMessage is not null)
             {
-                var psanitisedMessage = (AndroidSanitisedNotification)sanitisedMessage;
-                var eData = new Dictionary<string, string>(psanitisedMessage.Data);
+                var androidMessage = (AndroidSanitisedNotification)sanitisedMessage;
+                var localData = new Dictionary<string, string>(androidMessage.Data);
                 // Lowercase "local" is the key the parser reads, so the rebuilt message is Local.
-                if (!eData.ContainsKey("local"))
+                if (!localData.ContainsKey("local"))
                 {
-                    eData.Add("local", "true");
+                    localData.Add("local", "true");
                 }
-                var sMessage = new AndroidSanitisedNotification(eData);
-                intent.PutExtra(DataKey, sMessage.AsJson);
+                var localMessage = new AndroidSanitisedNotification(localData);
+                intent.PutExtra(DataKey, localMessage.AsJson);
             }
 
             // Each notification has its own request code, so its OneShot intent keeps its own
@@ -97,13 +97,13 @@ namespace AlsaNix.Droid.PlatformImplementations
                 // The initialiser's Add throws if the data already contains a "magic" key.
                 var data = new Dictionary<string, string>(((AndroidSanitisedNotification)sanitisedMessage).Data) { { "magic", "true" } };
 
-                var sm2 = new AndroidSanitisedNotification(data);
-                var title2 = title ?? sanitisedMessage.Title ?? "Ixdavo";
-                var message2 = message ?? sanitisedMessage.Message;
+                var magicMessage = new AndroidSanitisedNotification(data);
+                var notificationTitle = title ?? sanitisedMessage.Title ?? "Ixdavo";
+                var notificationMessage = message ?? sanitisedMessage.Message;
                 // Messages with no text are dropped when the app is not running.
-                if (!string.IsNullOrEmpty(message2))
+                if (!string.IsNullOrEmpty(notificationMessage))
                 {
-                    ScheduleNotification(title2, message2, sm2);
+                    ScheduleNotification(notificationTitle, notificationMessage, magicMessage);
                 }
             }
             else
@@ -136,7 +136,7 @@ namespace AlsaNix.Droid.PlatformImplementations
                 _manager.CreateNotificationChannel(channel);
             }
         }
-        void CreateNotificationChannel_A()
+        void CreateUrgentNotificationChannel()
         {
             if (Android.OS.Build.VersionCodes.O <= Android.OS.Build.VERSION.SdkInt)
             {

@@ -16,19 +16,19 @@ namespace AlsaNix.Droid.PlatformImplementations
         /// </summary>
         public ISanitisedMessage Create<T>(PNMessageResult<T> message)
         {
-            var mObj2 = (JContainer)JsonConvert.DeserializeObject(message.Message.ToString());
+            var messageJson = (JContainer)JsonConvert.DeserializeObject(message.Message.ToString());
 
-            var blah = mObj2["pn_gcm"]["data"].Children();
-            var prop = new Dictionary<string, string>();
-            foreach (var child in blah)
+            var dataFields = messageJson["pn_gcm"]["data"].Children();
+            var data = new Dictionary<string, string>();
+            foreach (var child in dataFields)
             {
                 if (child is JProperty jprop)
                 {
                     // Add throws on a duplicate name; nested values are kept as their JSON text.
-                    prop.Add(jprop.Name, jprop.Value.ToString());
+                    data.Add(jprop.Name, jprop.Value.ToString());
                 }
             }
-            return new AndroidSanitisedNotification(prop);
+            return new AndroidSanitisedNotification(data);
         }
     }
 }

@@ -30,8 +30,8 @@ namespace AlsaNix.Droid.PlatformImplementations
                 // A wrong resource name yields a null stream and the decode fails.
                 using (var imageStream = Assembly.GetAssembly(typeof(App)).GetManifestResourceStream(resource))
                 {
-                    var decodedStream = await BitmapFactory.DecodeStreamAsync(imageStream);
-                    BitmapDescriptor pinImage = BitmapDescriptorFactory.FromBitmap(decodedStream);
+                    var decodedBitmap = await BitmapFactory.DecodeStreamAsync(imageStream);
+                    BitmapDescriptor pinImage = BitmapDescriptorFactory.FromBitmap(decodedBitmap);
                     _pinImageCache.TryAdd(resource, pinImage);
                 }
             }

@@ -47,9 +47,9 @@ namespace AlsaNix.Droid.PlatformModels
             {
                 Message = message ?? string.Empty;
             }
-            if (data.TryGetValue("inviteid", out var inviteid) && long.TryParse(inviteid, out var invidId))
+            if (data.TryGetValue("inviteid", out var inviteid) && long.TryParse(inviteid, out var inviteidv))
             {
-                InviteId = invidId;
+                InviteId = inviteidv;
             }
             if (data.TryGetValue("orderid", out var orderid) && int.TryParse(orderid, out var orderidv))
             {
